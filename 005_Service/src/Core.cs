@@ -146,11 +146,14 @@ namespace Service
         private void CIDmanager_DeviceIdentified(object sender, DeviceIdentificationEventArgs e)
         {
             _WebLogger.LogDeviceIdentified(e.CollectingIDentifier.DeviceId, ((SerialPort)e.CollectingIDentifier).PortName, e.CollectingIDentifier.FirmwareVersion, e.CollectingIDentifier.IDentifierCode);
+            // Subscribed GUI clients refresh their device list.
+            IPC.WCF.Communication.DeviceChanged();
         }
 
         private void CIDmanager_DeviceConnected(object sender, DeviceConnectionEventArgs e)
         {
             _WebLogger.LogDeviceConnected(e.CollectingIDentifier.DeviceId, ((SerialPort)e.CollectingIDentifier).PortName, e.FoundByPolling);
+            IPC.WCF.Communication.DeviceChanged();
         }
 
         private void CIDmanager_DeviceDisconnected(object sender, DeviceConnectionEventArgs e)
@@ -165,6 +168,7 @@ namespace Service
                 portName = ((SerialPort)e.CollectingIDentifier).PortName;
             }
             _WebLogger.LogDeviceDisconnected(deviceId, portName);
+            IPC.WCF.Communication.DeviceChanged();
         }
 #endregion
 

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.Serialization.Json;
@@ -29,7 +30,9 @@ namespace WebLogger
     public void LogServiceStopping()
     {
       ServiceStoppingLogEntry entry = new ServiceStoppingLogEntry();
-      LogToServer(entry);
+      // Sent before returning: the process may end as soon as the service stops, which would cut
+      // off a send on a background task.
+      LogToServerTask(entry);
     }
 
     /// <summary>
@@ -245,8 +248,9 @@ namespace WebLogger
 
         //Serialize the object
         DataContractJsonSerializer js = new DataContractJsonSerializer(t);
-        // Host and scheme are fixed here rather than read from configuration.
-        string targetUri = String.Format("http://{0}/LogEntry/{1}", "logserver.example", operationName);
+        // The host comes from the LogServer app setting, logserver.example when it is absent; the
+        // scheme is fixed.
+        string targetUri = String.Format("http://{0}/LogEntry/{1}", ConfigurationManager.AppSettings["LogServer"] ?? "logserver.example", operationName);
 
         //Write the serialized data to a stream
         System.IO.MemoryStream stream1 = new System.IO.MemoryStream();

@@ -21,6 +21,7 @@ namespace Service.ServiceIPC.WCF
 
         public void SendMessage(string Message)
         {
+            Communication.SendMessage(Message);
         }
 
         public void Close()
