@@ -4,10 +4,12 @@
 # prints one line per entry: its name, a tab, its JSON body.
 # Usage: python3 stubs/logserver.py [host:port]   (default 127.0.0.1:8777, the service's LogServer)
 import sys
+import threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 
 class LogEntryHandler(BaseHTTPRequestHandler):
+    lock = threading.Lock()  # each entry's line goes out whole, as one write
     protocol_version = "HTTP/1.1"  # answers the client's Expect: 100-continue at once
 
     def do_POST(self):
@@ -18,7 +20,9 @@ class LogEntryHandler(BaseHTTPRequestHandler):
         self.send_response(200)
         self.send_header("Content-Length", "0")
         self.end_headers()
-        print(self.path[len("/LogEntry/"):] + "\t" + body, flush=True)
+        with self.lock:
+            sys.stdout.write(self.path[len("/LogEntry/"):] + "\t" + body + "\n")
+            sys.stdout.flush()
 
     def log_message(self, format, *args):
         pass
