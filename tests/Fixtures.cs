@@ -150,6 +150,14 @@ namespace Tests
             device.End = new SerialPort(end) { ReadTimeout = 10000 };
             device.End.Open();
             device.WmiLine = string.Format("USB\\VID_2047&PID_0300\\{0}\tGallaDor Collecting IDentifier ({1})", serial, device.PortName);
+            return Plug(device);
+        }
+
+        /// <summary>
+        /// Adds the device's WMI line; a device made here with no socat has no port behind its line.
+        /// </summary>
+        public Device Plug(Device device)
+        {
             lock (_Devices)
             {
                 _Devices.Add(device);
@@ -200,7 +208,7 @@ namespace Tests
         {
             Log.Dispose();
             foreach (Device device in _Devices)
-                device.Socat.Kill();
+                device.Socat?.Kill();
         }
     }
 

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using CollectingIDentifier;
 using CollectingIDentifier.Json;
 using CommandProcessor;
@@ -106,6 +108,36 @@ namespace Tests
 
                 first.Close();
                 Assert.True(Wait.Until(() => events.Contains("disconnected 1 GRACEFUL")));
+            }
+        }
+
+        [Fact]
+        public void ListenerGoesOnAfterAFailingConnectHandler()
+        {
+            Server server = new Server(17803);
+            int connected = 0;
+            server.ClientConnected += (s, e) => { if (Interlocked.Increment(ref connected) == 1) throw new InvalidOperationException("handler fault"); };
+            using (TcpClient first = Wait.Connect(17803))
+            using (TcpClient second = Wait.Connect(17803))
+                Assert.True(Wait.Until(() => connected == 2));
+        }
+
+        [Fact]
+        public void BroadcastGoesOnWhileClientsLeave()
+        {
+            Server server = new Server(17804);
+            using (TcpClient first = Wait.Connect(17804))
+            using (TcpClient second = Wait.Connect(17804))
+            {
+                Assert.True(Wait.Until(() => server.ConnectedClientCount == 2));
+                server.Close(1);
+                server.SendData(-1, "to all");
+                Assert.Equal("to all", Wait.Read(second, 6));
+
+                Task churn = Task.Run(() => { for (int i = 0; i < 50; i++) using (Wait.Connect(17804)) { } });
+                while (!churn.IsCompleted)
+                    server.SendData(-1, "x");
+                churn.Wait();
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -28,18 +29,28 @@ namespace Tests
             return Process.Start(start);
         }
 
+        private static Process RunService(string dir)
+        {
+            File.WriteAllText(Path.Combine(dir, "Service.exe.config"), "<configuration><appSettings><add key=\"TCPPort\" value=\"17779\" /><add key=\"LogServer\" value=\"127.0.0.1:18779\" /></appSettings></configuration>");
+            ProcessStartInfo start = new ProcessStartInfo("mono-service", "--debug -d:" + dir + " -l:" + dir + "/service.lock Service.exe");
+            start.EnvironmentVariables.Remove("CID_WMI_DEVICES");
+            start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + dir + "/eventlog";
+            return Run(start);
+        }
+
+        private static string EventLog(string dir)
+        {
+            return Directory.Exists(dir + "/eventlog") ? string.Concat(Directory.GetFiles(dir + "/eventlog", "*.log", SearchOption.AllDirectories).Select(File.ReadAllText)) : "";
+        }
+
         [Fact]
         public void ServiceStartsUnderMonoServiceAndStopsOnSigterm()
         {
             string dir = CopyOfService();
             string config = Path.Combine(dir, "Service.exe.config");
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"TCPPort\" value=\"17779\" /><add key=\"LogServer\" value=\"127.0.0.1:18779\" /></appSettings></configuration>");
-            ProcessStartInfo start = new ProcessStartInfo("mono-service", "--debug -d:" + dir + " -l:" + dir + "/service.lock Service.exe");
-            start.EnvironmentVariables.Remove("CID_WMI_DEVICES");
-            start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + dir + "/eventlog";
 
             using (LogListener log = new LogListener("127.0.0.1:18779"))
-            using (Process service = Run(start))
+            using (Process service = RunService(dir))
             {
                 log.WaitFor("ServiceStartingLogEntry", e => true);
                 log.WaitFor("ServiceWarningLogEntry", e => (string)e["Data"] == "NO IDENTIFIERS AT STARTUP");
@@ -52,9 +63,46 @@ namespace Tests
                 Assert.True(service.WaitForExit(15000));
                 Assert.Single(log.All("ServiceStoppingLogEntry"));
             }
-            string eventLog = string.Concat(Directory.GetFiles(dir + "/eventlog", "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
-            Assert.Contains("Collecting IDentifier Service started.", eventLog);
-            Assert.Contains("Collecting IDentifier Service stopped.", eventLog);
+            Assert.Contains("Collecting IDentifier Service started.", EventLog(dir));
+            Assert.Contains("Collecting IDentifier Service stopped.", EventLog(dir));
+        }
+
+        [Fact]
+        public void ServiceWithItsTcpPortInUseRunsOn()
+        {
+            string dir = CopyOfService();
+            TcpListener taken = new TcpListener(IPAddress.Any, 17779);
+            taken.Start();
+            try
+            {
+                using (LogListener log = new LogListener("127.0.0.1:18779"))
+                using (Process service = RunService(dir))
+                {
+                    log.WaitFor("ServiceHeartbeatLogEntry", e => true);
+                    Assert.False(service.WaitForExit(1000));
+                    Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                    Assert.True(service.WaitForExit(15000));
+                    Assert.Single(log.All("ServiceStoppingLogEntry"));
+                }
+            }
+            finally
+            {
+                taken.Stop();
+            }
+        }
+
+        [Fact]
+        public void ServiceStoppedBeforeItHasStartedStopsCleanly()
+        {
+            string dir = CopyOfService();
+            using (Process service = RunService(dir))
+            {
+                Assert.True(Wait.Until(() => EventLog(dir).Contains("starting in 5000 ms")));
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(15000));
+            }
+            Assert.Contains("Collecting IDentifier Service stopped.", EventLog(dir));
+            Assert.DoesNotContain("Collecting IDentifier Service started.", EventLog(dir));
         }
 
         [Fact]

@@ -50,7 +50,9 @@ namespace Tests
             string heartbeat = Packets.Heartbeat("IDENTIFLEX", "4.5.6");
 
             ServiceFixture.Send(device, port, heartbeat);
-            ServiceFixture.Send(device, port, heartbeat);
+            // The same heartbeat again, arriving in two reads.
+            ServiceFixture.Send(device, port, heartbeat.Substring(0, 40));
+            ServiceFixture.Send(device, port, heartbeat.Substring(40));
             ServiceFixture.Send(device, port, "garbage");
 
             Assert.Equal(2, _Service.Events.Count(e => e == "data " + device.PortName + " " + heartbeat));
@@ -74,6 +76,19 @@ namespace Tests
             Assert.True(Wait.Until(() => _Service.Events.Contains("disconnected " + device.PortName)));
             Assert.Equal(count - 1, Manager.SingleInstance.ConnectedIDentifierCount);
             _Service.Log.WaitFor("UsbDeviceDisconnectLogEntry", e => (string)e["PortName"] == device.PortName);
+        }
+
+        [Fact]
+        public void DevicesWithNoPortToOpenAreNotTracked()
+        {
+            // The first line's port is not there; the second's caption names no port.
+            _Service.Plug(new Device { WmiLine = "USB\\VID_2047&PID_0300\\0007\tGallaDor Collecting IDentifier (/nonexistent/ttyCID7)" });
+            _Service.Plug(new Device { WmiLine = "USB\\VID_2047&PID_0300\\0008\tUSB Serial Device" });
+            Device device = _Service.Plug("0009");
+
+            _Service.WaitConnected(device);
+
+            Assert.DoesNotContain(Manager.SingleInstance.CollectingIDentifierModels, m => m.PortName.Contains("ttyCID7") || m.PortName.StartsWith("USB Serial"));
         }
     }
 
@@ -155,13 +170,31 @@ namespace Tests
         public void SubscribedClientsHearMessagesAndDeviceChanges()
         {
             RecordingCallback callback = new RecordingCallback();
-            ((List<IPC.WCF.IClientCallback>)typeof(IPC.WCF.Communication).GetField("_CallbackChannels", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Add(callback);
+            List<IPC.WCF.IClientCallback> subscribers = (List<IPC.WCF.IClientCallback>)typeof(IPC.WCF.Communication).GetField("_CallbackChannels", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            // A subscriber whose channel has faulted, still listed ahead of the others.
+            FaultedCallback faulted = new FaultedCallback();
+            subscribers.Add(faulted);
+            subscribers.Add(callback);
 
             IPC.WCF.Communication.SendMessage("to the GUI");
             _Service.WaitConnected(_Service.Plug("0006"));
 
             Assert.Contains("to the GUI", callback.Calls);
             Assert.True(Wait.Until(() => callback.Calls.Contains("device change")));
+            subscribers.Remove(faulted);
+        }
+
+        private class FaultedCallback : IPC.WCF.IClientCallback
+        {
+            public void OnMessage(string Message)
+            {
+                throw new System.ServiceModel.CommunicationObjectFaultedException();
+            }
+
+            public void OnDeviceChange()
+            {
+                throw new System.ServiceModel.CommunicationObjectFaultedException();
+            }
         }
 
         private class RecordingCallback : IPC.WCF.IClientCallback

@@ -18,6 +18,10 @@ namespace CollectingIDentifier
         public string DeviceId { get; private set; }
         public string FirmwareVersion { get; set; }
         public string IDentifierCode { get; set; }
+        /// <summary>
+        /// The start of a packet whose rest has not arrived yet; null when there is none.
+        /// </summary>
+        public string PartialPacket { get; set; }
         #endregion
 
         #region Constructors
@@ -31,10 +35,10 @@ namespace CollectingIDentifier
 
         #region Methods
         /// <summary>
-        /// Hides SerialPort.Open rather than overriding it and swallows failures, so callers cannot
-        /// tell whether the port opened.
+        /// Hides SerialPort.Open rather than overriding it; returns false when the port could not
+        /// be opened (busy, missing or denied).
         /// </summary>
-        public void Open()
+        public bool Open()
         {
             try
             {
@@ -43,9 +47,11 @@ namespace CollectingIDentifier
                 // its own after an unplug; Dispose closes it and re-registers it.
                 theBaseStream = this.BaseStream;
                 GC.SuppressFinalize(this.BaseStream);
+                return true;
             }
             catch
             {
+                return false;
             }
         }
 

@@ -41,8 +41,8 @@ namespace CollectingIDentifier
         private static bool _Running { get; set; }
 
         /// <summary>
-        /// Static, so the list is shared by the single instance; it is changed without a lock in
-        /// DisconnectCollectingIDentifier.
+        /// Static, so the list is shared by the single instance; it is read and changed under
+        /// ConnectDeviceLocker.
         /// </summary>
         private static List<CollectingIDentifierSerialPort> CollectingIDentifiers { get; set; }
         #endregion
@@ -114,13 +114,16 @@ namespace CollectingIDentifier
             {
                 List<CollectingIDentifier.Models.CollectingIDentifier> ModelList = new List<Models.CollectingIDentifier>();
 
-                foreach (CollectingIDentifierSerialPort s in CollectingIDentifiers)
+                lock (ConnectDeviceLocker)
                 {
-                    CollectingIDentifier.Models.CollectingIDentifier Model = new Models.CollectingIDentifier();
-                    Model.PortName = s.PortName;
-                    Model.FirmwareVersion = s.FirmwareVersion;
-                    Model.IDentifierCode = s.IDentifierCode;
-                    ModelList.Add(Model);
+                    foreach (CollectingIDentifierSerialPort s in CollectingIDentifiers)
+                    {
+                        CollectingIDentifier.Models.CollectingIDentifier Model = new Models.CollectingIDentifier();
+                        Model.PortName = s.PortName;
+                        Model.FirmwareVersion = s.FirmwareVersion;
+                        Model.IDentifierCode = s.IDentifierCode;
+                        ModelList.Add(Model);
+                    }
                 }
                 return ModelList;
             }
@@ -131,7 +134,8 @@ namespace CollectingIDentifier
         /// </summary>
         public void SetIDentifierCode(string PortName, string Code)
         {
-            CollectingIDentifierSerialPort Port = CollectingIDentifiers.Where(c => c.PortName == PortName).FirstOrDefault();
+            CollectingIDentifierSerialPort Port;
+            lock (ConnectDeviceLocker) Port = CollectingIDentifiers.Where(c => c.PortName == PortName).FirstOrDefault();
             if (Port != null)
             {
                 Port.Write("Collecting IDentifier Command: IDentifierCode " + Code + "\n");
@@ -144,11 +148,14 @@ namespace CollectingIDentifier
         /// </summary>
         public void Close()
         {
-            foreach (CollectingIDentifierSerialPort s in CollectingIDentifiers)
+            lock (ConnectDeviceLocker)
             {
-                if (s != null)
+                foreach (CollectingIDentifierSerialPort s in CollectingIDentifiers)
                 {
-                    if (s.IsOpen) s.Close();
+                    if (s != null)
+                    {
+                        if (s.IsOpen) s.Close();
+                    }
                 }
             }
         }
@@ -157,18 +164,20 @@ namespace CollectingIDentifier
         #region Events
         /// <summary>
         /// Runs on a serial port worker thread. ReadExisting returns whatever has arrived so far,
-        /// so a packet split across two reads fails to deserialize and is only logged.
+        /// so text that does not parse yet is kept while it can still be the start of a packet
+        /// (it opens with "{" and does not yet close with "}"), and read again with what follows.
         /// </summary>
         void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             CollectingIDentifierSerialPort sp = (CollectingIDentifierSerialPort)sender;
-            string indata = sp.ReadExisting();     
+            string indata = sp.PartialPacket + sp.ReadExisting();     
     
             WriteDebug(string.Format("Collecting IDentifier {0} ({1}) DATA IN: {2}", sp.DeviceId, sp.PortName, indata), EventLogEntryType.Information);
 
             // Deserialize returns null on any parse failure instead of throwing, which is what
             // sends malformed input to the else branch.
             PacketWrapper outerShell = new Serialization().Deserialize<PacketWrapper>(indata);
+            sp.PartialPacket = outerShell == null && indata.TrimStart().StartsWith("{") && !indata.TrimEnd().EndsWith("}") ? indata : null;
             
             if (outerShell != null)
             {
@@ -366,7 +375,9 @@ namespace CollectingIDentifier
 
                             // Takes the text between the last-two-character bounds of "(…)", so
                             // "Device (COM5)" gives "COM5"; it assumes the caption ends with ")".
+                            // A caption with no "(" names no port, so the entity is skipped.
                             int Position = Caption.IndexOf('(');
+                            if (Position < 0) continue;
                             string PortName = Caption.Substring(Position + 1, (Caption.Length - Position) - 2);
 
                                 // Compare to current collection to determine if this feeder is already connected.
@@ -378,9 +389,9 @@ namespace CollectingIDentifier
 
                                     CollectingIDentifierSerialPort tempCollSerialPort = new CollectingIDentifierSerialPort(tempDeviceId, PortName);
                                     tempCollSerialPort.ErrorReceived += Serialport_ErrorReceived;
-                                    // Open swallows its own exceptions, so a port that failed to
-                                    // open is still added and reported as connected.
-                                    tempCollSerialPort.Open();
+                                    // A port that fails to open (busy, missing or denied) is
+                                    // neither added nor reported as connected.
+                                    if (!tempCollSerialPort.Open()) continue;
                                     tempCollSerialPort.DiscardInBuffer();
                                     // The handler is attached after the input buffer is discarded,
                                     // so bytes left from before the connect are not parsed as a
@@ -414,23 +425,26 @@ namespace CollectingIDentifier
             {
                 WriteDebug("Disconnect of DeviceId: " + DeviceId, EventLogEntryType.Information);
 
-                WriteDebug("Number in collection: " + CollectingIDentifiers.Count, EventLogEntryType.Information);
-                foreach (var fi in CollectingIDentifiers)
+                lock (ConnectDeviceLocker)
                 {
-                    WriteDebug(fi.DeviceId, EventLogEntryType.Information);
-                }
+                    WriteDebug("Number in collection: " + CollectingIDentifiers.Count, EventLogEntryType.Information);
+                    foreach (var fi in CollectingIDentifiers)
+                    {
+                        WriteDebug(fi.DeviceId, EventLogEntryType.Information);
+                    }
 
-                Port = CollectingIDentifiers.Where(sp => sp.DeviceId == DeviceId).FirstOrDefault();
+                    Port = CollectingIDentifiers.Where(sp => sp.DeviceId == DeviceId).FirstOrDefault();
 
-                if (Port != null)
-                {
-                    WriteDebug(string.Format("### Collecting IDentifier {0} ({1}) DISCONNECTED ###", DeviceId, Port.PortName), EventLogEntryType.Information);
-                    CollectingIDentifiers.Remove(Port);
-                    Port.Dispose();
-                }
-                else
-                {
-                    WriteDebug(string.Format("### Collecting IDentifier {0} DISCONNECTED while it was not connected !!!!!! :( ###", DeviceId), EventLogEntryType.Information);
+                    if (Port != null)
+                    {
+                        WriteDebug(string.Format("### Collecting IDentifier {0} ({1}) DISCONNECTED ###", DeviceId, Port.PortName), EventLogEntryType.Information);
+                        CollectingIDentifiers.Remove(Port);
+                        Port.Dispose();
+                    }
+                    else
+                    {
+                        WriteDebug(string.Format("### Collecting IDentifier {0} DISCONNECTED while it was not connected !!!!!! :( ###", DeviceId), EventLogEntryType.Information);
+                    }
                 }
             }
             catch(Exception Ex)

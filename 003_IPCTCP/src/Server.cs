@@ -74,22 +74,32 @@ namespace IPC.TCP
             {
                 // First throws InvalidOperationException when no client holds this ID, including
                 // one already removed after a disconnect.
-                IdentifiedClient IDC = _IdentifiedClients.First(idc => idc.ClientID == ClientID);
+                IdentifiedClient IDC;
+                lock (_IdentifiedClients) IDC = _IdentifiedClients.First(idc => idc.ClientID == ClientID);
                 NetworkStream clientStream = IDC.TCPClient.GetStream();
 
-                clientStream.Write(Data, 0, Data.Length);
+                // One write at a time, so two senders' bytes never interleave on a stream.
+                lock (_SendLock) clientStream.Write(Data, 0, Data.Length);
 
                 RaiseEventDataSent(new DataEventArgs(IDC, DataASString));
             }
             else
             {
-                // Reader threads remove clients from this list while it is enumerated, which can
-                // throw InvalidOperationException mid-broadcast, after some clients already got
-                // the data.
-                foreach (var IDC in _IdentifiedClients)
+                // Reader threads remove clients from the list meanwhile, so the broadcast goes over
+                // a copy of it; a client that is gone or fails to take the data is skipped.
+                IdentifiedClient[] Clients;
+                lock (_IdentifiedClients) Clients = _IdentifiedClients.ToArray();
+                foreach (var IDC in Clients)
                 {
-                    NetworkStream clientStream = IDC.TCPClient.GetStream();
-                    clientStream.Write(Data, 0, Data.Length);
+                    try
+                    {
+                        NetworkStream clientStream = IDC.TCPClient.GetStream();
+                        lock (_SendLock) clientStream.Write(Data, 0, Data.Length);
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
 
                     RaiseEventDataSent(new DataEventArgs(IDC, DataASString));
                 }
@@ -108,7 +118,8 @@ namespace IPC.TCP
         /// Closes a specific connection.
         public void Close(int ClientID)
         {
-            IdentifiedClient IDC = _IdentifiedClients.FirstOrDefault(idc => idc.ClientID == ClientID);
+            IdentifiedClient IDC;
+            lock (_IdentifiedClients) IDC = _IdentifiedClients.FirstOrDefault(idc => idc.ClientID == ClientID);
             if (IDC != null)
             {
                 // Only the socket is closed here; the reader thread then fails or reads zero,
@@ -122,20 +133,31 @@ namespace IPC.TCP
         #region CLIENT HANDLING
         private void ListenForClients()
         {
-            this.tcpListener.Start();
             try
             {
+                // Inside the try, so a port already in use ends this thread, not the process.
+                this.tcpListener.Start();
                 while (true)
                 {
                     //blocks until a client has connected to the server
-                    TcpClient Client = this.tcpListener.AcceptTcpClient();
+                    TcpClient Client;
+                    try
+                    {
+                        Client = this.tcpListener.AcceptTcpClient();
+                    }
+                    // A failed accept (such as a connection reset before it was taken) costs that
+                    // connection alone; the listener goes on.
+                    catch (SocketException)
+                    {
+                        continue;
+                    }
                     // Only this thread increments the counter, so IDs run 1, 2, 3 and are never
                     // reused within one Server.
                     _ClientCounter += 1;
                     IdentifiedClient IDC = new IdentifiedClient(_ClientCounter, Client);
                     // The client is listed before its reader thread starts, because that thread
                     // looks itself up by ID in this list.
-                    _IdentifiedClients.Add(IDC);
+                    lock (_IdentifiedClients) _IdentifiedClients.Add(IDC);
          
                     //create a thread to handle client-communication
                     Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientConnection));
@@ -146,8 +168,13 @@ namespace IPC.TCP
                     clientThread.Start(_ClientCounter);
 
                     // ClientConnected is raised after the reader starts, so DataReceived for this
-                    // client can come first.
-                    RaiseEventClientConnected(new ClientConnectionEventArgs(IDC));
+                    // client can come first. A handler that throws does not end the listener.
+                    try
+                    {
+                        RaiseEventClientConnected(new ClientConnectionEventArgs(IDC));
+                    }
+                    catch (Exception)
+                    {}
                 }
             }
             catch (ThreadAbortException)
@@ -164,7 +191,8 @@ namespace IPC.TCP
 
             // First throws rather than returning null, so this check never fails; the entry is
             // always present because it was added before the thread started.
-            IdentifiedClient IDC = _IdentifiedClients.First(idc => idc.ClientID == ClientID);
+            IdentifiedClient IDC;
+            lock (_IdentifiedClients) IDC = _IdentifiedClients.First(idc => idc.ClientID == ClientID);
             if (IDC != null)
             {
                 NetworkStream clientStream = IDC.TCPClient.GetStream();
@@ -183,7 +211,7 @@ namespace IPC.TCP
                     catch (Exception)
                     {
                         RaiseEventClientDisconnected(new ClientConnectionEventArgs(IDC, ClientConnectionEventArgs.DISCONNECTIONSTATE.UNGRACEFUL));
-                        _IdentifiedClients.Remove(IDC);
+                        lock (_IdentifiedClients) _IdentifiedClients.Remove(IDC);
                         break;
                     }
                     
@@ -191,7 +219,7 @@ namespace IPC.TCP
                     if (bytesRead == 0)
                     {
                         RaiseEventClientDisconnected(new ClientConnectionEventArgs(IDC, ClientConnectionEventArgs.DISCONNECTIONSTATE.GRACEFUL));
-                        _IdentifiedClients.Remove(IDC);
+                        lock (_IdentifiedClients) _IdentifiedClients.Remove(IDC);
                         break;
                     }
 
@@ -205,7 +233,7 @@ namespace IPC.TCP
                 IDC.TCPClient.Close();
                 // The client was already removed before the break; removing again is harmless, as
                 // Remove on a missing item returns false.
-                _IdentifiedClients.Remove(IDC);
+                lock (_IdentifiedClients) _IdentifiedClients.Remove(IDC);
             }
         }
         #endregion

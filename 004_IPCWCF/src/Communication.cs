@@ -13,7 +13,8 @@ namespace IPC.WCF
     {
         /// <summary>
         /// Shared by every service instance, so SendMessage and DeviceChanged reach all subscribers
-        /// from static code.
+        /// from static code. Calls come on pool threads, so it is read and changed under its own
+        /// lock.
         /// </summary>
         static readonly List<IClientCallback> _CallbackChannels = new List<IClientCallback>();
 
@@ -25,12 +26,15 @@ namespace IPC.WCF
             OperationContext.Current.Channel.Closed += new System.EventHandler(Channel_Closed);
 
             // Subscribing twice adds nothing and sends no second welcome.
-            if (!_CallbackChannels.Contains(Callback))
+            lock (_CallbackChannels)
             {
-                _CallbackChannels.Add(Callback);
-                // The number is the list count after adding, so it can repeat once earlier clients
-                // leave: three subscribe, one leaves, the next is told #3.
-                Callback.OnMessage("Welcome, client #" + _CallbackChannels.Count);
+                if (!_CallbackChannels.Contains(Callback))
+                {
+                    _CallbackChannels.Add(Callback);
+                    // The number is the list count after adding, so it can repeat once earlier
+                    // clients leave: three subscribe, one leaves, the next is told #3.
+                    Callback.OnMessage("Welcome, client #" + _CallbackChannels.Count);
+                }
             }
         }
 
@@ -49,19 +53,27 @@ namespace IPC.WCF
             Manager.SingleInstance.SetIDentifierCode(PortName, Code);
         }
 
+        /// <summary>
+        /// Goes over a copy of the list; a subscriber whose channel has faulted, and is not yet
+        /// removed, is passed over so the others are still told.
+        /// </summary>
         public static void SendMessage(string Message)
         {
-            foreach (IClientCallback Item in _CallbackChannels)
+            IClientCallback[] Items;
+            lock (_CallbackChannels) Items = _CallbackChannels.ToArray();
+            foreach (IClientCallback Item in Items)
             {
-                Item.OnMessage(Message);
+                try { Item.OnMessage(Message); } catch (System.Exception) { }
             }
         }
 
         public static void DeviceChanged()
         {
-            foreach (IClientCallback Item in _CallbackChannels)
+            IClientCallback[] Items;
+            lock (_CallbackChannels) Items = _CallbackChannels.ToArray();
+            foreach (IClientCallback Item in Items)
             {
-                Item.OnDeviceChange();
+                try { Item.OnDeviceChange(); } catch (System.Exception) { }
             }
         }
 
@@ -69,13 +81,13 @@ namespace IPC.WCF
         {
             // The sender is the channel object from OperationContext, cast to the callback type.
             IClientCallback Callback = (IClientCallback)sender;
-            _CallbackChannels.Remove(Callback);
+            lock (_CallbackChannels) _CallbackChannels.Remove(Callback);
         }
 
         private void Channel_Faulted(object sender, System.EventArgs e)
         {
             IClientCallback Callback = (IClientCallback)sender;
-            _CallbackChannels.Remove(Callback);
+            lock (_CallbackChannels) _CallbackChannels.Remove(Callback);
         }
     }
 }

@@ -35,8 +35,9 @@ namespace Service
         protected override void OnStop()
         {
             // _Core is only assigned once the startup timer fires, so a stop within the first 5000
-            // ms reaches this line with _Core still null.
-            this._Core.LogServiceStopping();
+            // ms stops that timer and finds _Core still null.
+            _Timer.Stop();
+            if (this._Core != null) this._Core.LogServiceStopping();
             Service.EventLogger.Write("Collecting IDentifier Service stopped.", EventLogEntryType.Information);
         }
 

@@ -82,9 +82,9 @@ namespace Service
 
         private void SetupWCFProvider()
         {
-            // The provider opens its pipe host in its constructor; the instance is held only in
-            // this local and never stored in _WCFProvider.
-            Service.ServiceIPC.WCF.WCFProvider p = new Service.ServiceIPC.WCF.WCFProvider();
+            // The provider opens its pipe host in its constructor; it is kept in _WCFProvider, so
+            // the host can be closed.
+            _WCFProvider = new Service.ServiceIPC.WCF.WCFProvider();
         }
 
         private void SetupCollectingIDentifierManager()

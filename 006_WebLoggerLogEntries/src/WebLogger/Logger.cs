@@ -270,6 +270,8 @@ namespace WebLogger
         {
           //Tell the server the content being sent is UTF-8 encoded JSon   
           client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+          // and encode it so; WebClient would otherwise use the system's default code page.
+          client.Encoding = System.Text.Encoding.UTF8;
           //Write the bytes
           string s = client.UploadString(targetUri, json);
           // The server's response body goes only to debug output; it is not checked.
