@@ -118,6 +118,7 @@ namespace Tests
         private readonly string _Dir = Path.Combine(Path.GetTempPath(), "cid-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string _WmiFile;
         private readonly List<Device> _Devices = new List<Device>();
+        private readonly List<Process> _Socats = new List<Process>();
 
         public readonly LogListener Log = new LogListener(ConfigurationManager.AppSettings["LogServer"]);
         public readonly ConcurrentQueue<string> Events = new ConcurrentQueue<string>();
@@ -146,6 +147,7 @@ namespace Tests
             Device device = new Device { PortName = Path.Combine(_Dir, "tty" + serial) };
             string end = Path.Combine(_Dir, "device" + serial);
             device.Socat = Process.Start(new ProcessStartInfo("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", device.PortName, end)) { UseShellExecute = false });
+            lock (_Socats) _Socats.Add(device.Socat);
             Assert.True(Wait.Until(() => File.Exists(device.PortName) && File.Exists(end)));
             device.End = new SerialPort(end) { ReadTimeout = 10000 };
             device.End.Open();
@@ -207,8 +209,8 @@ namespace Tests
         public void Dispose()
         {
             Log.Dispose();
-            foreach (Device device in _Devices)
-                device.Socat?.Kill();
+            foreach (Process socat in _Socats)
+                socat.Kill();
         }
     }
 
