@@ -105,7 +105,6 @@ namespace Tests
         public string PortName;
         public string WmiLine;
         public SerialPort End;
-        public Process Socat;
     }
 
     /// <summary>
@@ -146,8 +145,8 @@ namespace Tests
         {
             Device device = new Device { PortName = Path.Combine(_Dir, "tty" + serial) };
             string end = Path.Combine(_Dir, "device" + serial);
-            device.Socat = Process.Start(new ProcessStartInfo("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", device.PortName, end)) { UseShellExecute = false });
-            lock (_Socats) _Socats.Add(device.Socat);
+            Process socat = Process.Start(new ProcessStartInfo("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", device.PortName, end)) { UseShellExecute = false });
+            lock (_Socats) _Socats.Add(socat);
             Assert.True(Wait.Until(() => File.Exists(device.PortName) && File.Exists(end)));
             device.End = new SerialPort(end) { ReadTimeout = 10000 };
             device.End.Open();
