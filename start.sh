@@ -8,7 +8,7 @@ set -eu
 cd "$(dirname "$0")"
 run=$PWD/run
 mkdir -p "$run/eventlog" bin
-dotnet build -v q 005_Service/Service.csproj
+dotnet build -v q Service/Service.csproj
 gcc -shared -fPIC -o bin/serial-shim.so stubs/serial-shim.c -ldl
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 python3 stubs/logserver.py 127.0.0.1:8777 > "$run/logserver.log" &
@@ -18,7 +18,7 @@ socat pty,raw,echo=0,link="$run/ttyCID0" pty,raw,echo=0,link="$run/device" &
  printf 'USB\\VID_2047&PID_0300\\0001\tGallaDor Collecting IDentifier (%s)\n' "$run/ttyCID0" > "$run/devices.txt") &
 rm -f "$run/service.lock"
 CID_WMI_DEVICES=$run/devices.txt MONO_EVENTLOG_TYPE=local:$run/eventlog LD_PRELOAD=$PWD/bin/serial-shim.so \
-  mono-service --debug -d:005_Service/bin/Debug/net48 -l:"$run/service.lock" Service.exe &
+  mono-service --debug -d:Service/bin/Debug/net48 -l:"$run/service.lock" Service.exe &
 service=$!
 trap 'kill -TERM $service' INT TERM
 wait $service || wait $service
