@@ -3,7 +3,6 @@ using IPC.TCP.Events;
 using System;
 using System.Configuration;
 using System.Diagnostics;
-using System.IO.Ports;
 using System.Timers;
 using WebLogger;
 using Service.ServiceIPC.WCF;
@@ -135,9 +134,7 @@ namespace Service
 
         private void CIDmanager_DataReceived(object sender, CollectingIDentifier.Events.DataReceivedEventArgs e)
         {
-            // The device object is cast to SerialPort to read its port name; the cast throws if
-            // the device is not a SerialPort.
-            _WebLogger.LogUsbDeviceDataReceived(e.CollectingIDentifier.DeviceId, ((SerialPort)e.CollectingIDentifier).PortName, e.CollectingIDentifier.FirmwareVersion, e.CollectingIDentifier.IDentifierCode, e.Data);
+            _WebLogger.LogUsbDeviceDataReceived(e.CollectingIDentifier.DeviceId, e.CollectingIDentifier.PortName, e.CollectingIDentifier.FirmwareVersion, e.CollectingIDentifier.IDentifierCode, e.Data);
             // Scanned data is passed to SendData with 0 as its first argument, for every received
             // scan.
             _TCPServer.SendData(0, e.Data);
@@ -145,14 +142,14 @@ namespace Service
 
         private void CIDmanager_DeviceIdentified(object sender, DeviceIdentificationEventArgs e)
         {
-            _WebLogger.LogDeviceIdentified(e.CollectingIDentifier.DeviceId, ((SerialPort)e.CollectingIDentifier).PortName, e.CollectingIDentifier.FirmwareVersion, e.CollectingIDentifier.IDentifierCode);
+            _WebLogger.LogDeviceIdentified(e.CollectingIDentifier.DeviceId, e.CollectingIDentifier.PortName, e.CollectingIDentifier.FirmwareVersion, e.CollectingIDentifier.IDentifierCode);
             // Subscribed GUI clients refresh their device list.
             IPC.WCF.Communication.DeviceChanged();
         }
 
         private void CIDmanager_DeviceConnected(object sender, DeviceConnectionEventArgs e)
         {
-            _WebLogger.LogDeviceConnected(e.CollectingIDentifier.DeviceId, ((SerialPort)e.CollectingIDentifier).PortName, e.FoundByPolling);
+            _WebLogger.LogDeviceConnected(e.CollectingIDentifier.DeviceId, e.CollectingIDentifier.PortName, e.FoundByPolling);
             IPC.WCF.Communication.DeviceChanged();
         }
 
@@ -165,7 +162,7 @@ namespace Service
             if (e.CollectingIDentifier != null)
             {
                 deviceId = e.CollectingIDentifier.DeviceId;
-                portName = ((SerialPort)e.CollectingIDentifier).PortName;
+                portName = e.CollectingIDentifier.PortName;
             }
             _WebLogger.LogDeviceDisconnected(deviceId, portName);
             IPC.WCF.Communication.DeviceChanged();
