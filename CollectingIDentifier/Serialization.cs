@@ -58,11 +58,9 @@ namespace CollectingIDentifier
                         switch (packetType)
                         {
                             case "identifierheartbeat":
-                                CIDObject<IDentifierHeartbeat> retIDHeartbeatObject = JsonConvert.DeserializeObject<CIDObject<IDentifierHeartbeat>>(json, new CIDidentifierHeartbeatSerializableConverter());
-                                return retIDHeartbeatObject;
+                                return JsonConvert.DeserializeObject<CIDObject<IDentifierHeartbeat>>(json, new CIDidentifierHeartbeatSerializableConverter());
                             case "podcatcherdata":
-                                CIDObject<PodcatcherData> retPodObject = JsonConvert.DeserializeObject<CIDObject<PodcatcherData>>(json, new CIDpodcatcherDataSerializableConverter());
-                                return retPodObject;
+                                return JsonConvert.DeserializeObject<CIDObject<PodcatcherData>>(json, new CIDpodcatcherDataSerializableConverter());
                         }
                     }
                 }
