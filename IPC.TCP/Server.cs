@@ -206,7 +206,7 @@ namespace IPC.TCP
                     try
                     {
                         //blocks until a client sends a message
-                        bytesRead = clientStream.Read(message, 0, 4096);
+                        bytesRead = clientStream.Read(message, 0, message.Length);
                     }
                     catch (Exception)
                     {
